@@ -40,6 +40,8 @@ namespace FogMod
         internal static ConfigEntry<float> DragSpeed;
         internal static ConfigEntry<float> MaxDragSeconds;
         internal static ConfigEntry<float> Clumsiness;
+        internal static ConfigEntry<float> SpeedPerSpawn;
+        internal static ConfigEntry<float> ClumsinessPerSpawn;
         internal static ConfigEntry<int> RescueGrabbers;
         internal static ConfigEntry<Color> TentacleColor;
         internal static ConfigEntry<float> SoundVolume;
@@ -100,6 +102,10 @@ namespace FogMod
                 "Tentakeln släpper senast efter så här många sekunder.");
             Clumsiness = Config.Bind("Tentacle", "Clumsiness", 10f,
                 "Styrka på de slumpmässiga rycken som slår offret mot väggar och tak.");
+            SpeedPerSpawn = Config.Bind("Tentacle", "SpeedPerSpawn", 0.25f,
+                "Hur mycket snabbare tentakeln blir för varje ny attack på nivån (0.25 = 25 % snabbare per gång, max 2x).");
+            ClumsinessPerSpawn = Config.Bind("Tentacle", "ClumsinessPerSpawn", 0.25f,
+                "Hur mycket klumpigare (tätare och hårdare ryck) tentakeln blir för varje ny attack på nivån (max 3x).");
             // The tentacle code reads this as a head count of players holding on.
             RescueGrabbers = Config.Bind("Tentacle", "RescueGrabbers", 2,
                 "Antal lagkamrater som måste hålla i offret (1,5 s) för att tentakeln ska släppa.");

@@ -23,6 +23,11 @@ internal static class TentacleSounds
         Object.Destroy(holder, clip.length / source.pitch + 0.1f);
     }
 
+    /// <summary>
+    /// The clip the lit hiss loops: the same one as the one-shot hiss.
+    /// </summary>
+    internal static AudioClip HissLoopClip() => HissClip();
+
     private static AudioClip HissClip()
     {
         // A loaded recording wins; otherwise one mono 44100 Hz clip is synthesized once and
