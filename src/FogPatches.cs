@@ -117,10 +117,10 @@ namespace FogMod
                 && value is string s)
             {
                 string[] parts = s.Split(':');
-                if (parts.Length == 2)
+                // A failed parse writes 0, so either half failing drops both.
+                if (parts.Length == 2 && !(int.TryParse(parts[0], out moon) & int.TryParse(parts[1], out level)))
                 {
-                    int.TryParse(parts[0], out moon);
-                    int.TryParse(parts[1], out level);
+                    moon = level = -1;
                 }
             }
         }
