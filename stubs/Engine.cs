@@ -213,6 +213,9 @@ namespace UnityEngine
         public static void Destroy(Object obj, float delay) => EngineLoop.DestroyLater(obj, Time.time + delay);
         public static void DontDestroyOnLoad(Object target) => target.kept = true;
 
+        // For the host (the tests): every live component of a type.
+        public static T[] FindObjectsOfType<T>() where T : Component => new List<T>(EngineLoop.Live<T>()).ToArray();
+
         internal virtual void DestroyNow() => destroyed = true;
 
         private static bool Alive(Object o) => o is not null && !o.destroyed;
