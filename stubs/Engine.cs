@@ -680,17 +680,15 @@ namespace UnityEngine
 
     public class Shader
     {
-        public string name;
-        public static Shader Find(string name) => new() { name = name };
+        public static Shader Find(string name) => new();
     }
 
     public class Material : Object
     {
         private readonly Dictionary<string, float> floats = new();
-        public Shader shader;
         public Color color;
 
-        public Material(Shader shader) { this.shader = shader; }
+        public Material(Shader shader) { }
         public bool HasProperty(string propertyName) => floats.ContainsKey(propertyName);
         public void SetFloat(string propertyName, float value) => floats[propertyName] = value;
     }
