@@ -249,8 +249,9 @@ internal static class TentaclePath
     internal static List<Vector3> Ahead(List<Vector3> path, Vector3 from, float length)
     {
         var result = new List<Vector3> { from };
-        // For a one-point path the loop never runs and walking starts at that single point.
-        var segment = path.Count - 1;
+        // For a one-point path the loop never runs and walking starts at that single point; an empty
+        // path walks nothing.
+        var segment = Mathf.Max(path.Count - 1, 0);
         var nearest = float.MaxValue;
         for (var i = 0; i < path.Count - 1; i++)
         {

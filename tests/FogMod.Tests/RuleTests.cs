@@ -58,6 +58,8 @@ public class RuleTests
         Assert.Equal(new Vector3(0f, 0f, 10f), ahead[1]);
         Assert.Equal(12f, TentaclePath.Length(ahead), 0.001f);
         Assert.Equal(new Vector3(14f, 0f, 10f), TentaclePath.Ahead(path, new Vector3(9f, 0f, 10f), 5f)[^1]);
+        // An empty route (a grab whose drag route could not be built) runs straight along world forward.
+        Assert.Equal(new List<Vector3> { new(1f, 0f, 2f), new(1f, 0f, 5f) }, TentaclePath.Ahead(new List<Vector3>(), new Vector3(1f, 0f, 2f), 3f));
 
         Assert.Equal(path[0], TentaclePath.Sample(path, -1f));
         Assert.Equal(new Vector3(5f, 0f, 10f), TentaclePath.Sample(path, 15f));
