@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using ExitGames.Client.Photon;
@@ -381,8 +382,8 @@ internal sealed class Tentacle : MonoBehaviour
 
         if (Vector3.Distance(tip, BodyCenter(victim!)) <= GrabDistance)
         {
-            // The drag route out, or its own path when none is found.
-            List<Vector3> route = TentaclePath.Build(victim!.transform.position) ?? new List<Vector3>(path);
+            // The drag route out, or back along its own trail to where it woke when none is found.
+            List<Vector3> route = TentaclePath.Build(victim!.transform.position) ?? Enumerable.Reverse(trail).ToList();
             Plugin.Log.LogInfo($"Tentakeln tar {victim!.playerName} (ilska {aggression:0.00}).");
 
             // The pre-grab aggression is sent so every client shows the same anger while dragging,

@@ -43,7 +43,10 @@ public class TentacleTests
         Host.RunUntil(() => Host.Count("vaknar") == 2);
         Assert.Equal(40f, Time.time - woke, 0.05f);
         Plugin.MaxDragSeconds.Value = 1f;
+        // Where no drag route can be built it drags her back along its own trail.
+        LevelGenerator.Instance.LevelPathPoints.ForEach(p => p.inStartRoom = true);
         Host.RunUntil(() => Host.Count("Tentakeln tar") == 2);
+        Assert.Equal(Host.Get<List<Vector3>>(Host.Tentacle, "trail")[0], Host.Get<List<Vector3>>(Host.Tentacle, "path")[^1]);
         Assert.InRange(Host.RunUntil(() => Host.State == "Retract"), 1f, 1.05f);
     }
 
