@@ -325,9 +325,7 @@ internal sealed class Tentacle : MonoBehaviour
 
         float elapsed = Time.time - strikeStart;
         bool charging = elapsed < StrikeWindup;
-        // Windup 0.8 plus duration 1.2 is the 2 s used here and in MoveTip and Advance. All three
-        // must change together.
-        bool strike = !charging && elapsed < 2f;
+        bool strike = !charging && elapsed < StrikeWindup + StrikeDuration;
         float towardDistance = Vector3.Distance(tip, BodyCenter(victim!));
         if (Time.time >= nextDebugLog)
         {
@@ -361,7 +359,7 @@ internal sealed class Tentacle : MonoBehaviour
 
             // litTimer is only reset in OnStalk and OnGrab, so light time adds up over the whole
             // stalk. The limit is 2.5 s at aggression 0 and 5 s at aggression 1.
-            if (litTimer >= 2.5f * (1f + aggression))
+            if (litTimer >= LightGiveUpSeconds * (1f + aggression))
             {
                 Plugin.Log.LogInfo("Tentakeln gav upp: ficklampa.");
                 SendRelease(evaded: true);
@@ -409,7 +407,7 @@ internal sealed class Tentacle : MonoBehaviour
         Vector3 targetPosition = BodyCenter(victim!);
         float distance = Vector3.Distance(tip, targetPosition);
 
-        if (locked && distance <= 6f)
+        if (locked && distance <= StrikeVisibleRange)
         {
             creepTime += Time.deltaTime;
         }
@@ -417,7 +415,7 @@ internal sealed class Tentacle : MonoBehaviour
         float elapsed = Time.time - strikeStart;
         // creepTime only grows within 6 m and is never reset when the tip falls back. The strike
         // needs 3 s of it at aggression 0 and 1.5 s at aggression 1.
-        if (locked && distance <= StrikeDistance && elapsed > 2f && Time.time >= nextStrike && creepTime >= 3f * (1f - 0.5f * aggression)
+        if (locked && distance <= StrikeDistance && elapsed > StrikeWindup + StrikeDuration && Time.time >= nextStrike && creepTime >= StrikeCreepSeconds * (1f - 0.5f * aggression)
             && TentaclePath.Passable(tip, targetPosition, TipRadius))
         {
             strikeStart = Time.time;
@@ -425,7 +423,7 @@ internal sealed class Tentacle : MonoBehaviour
             strikeAimed = false;
             // The next strike waits for windup and duration plus the cooldown: 0.8 + 1.2 + 2.5 =
             // 4.5 s at aggression 0, and 3.25 s at aggression 1.
-            nextStrike = Time.time + StrikeWindup + StrikeDuration + 2.5f * (1f - 0.5f * aggression);
+            nextStrike = Time.time + StrikeWindup + StrikeDuration + StrikeCooldown * (1f - 0.5f * aggression);
             Hiss();
             Plugin.Log.LogInfo("Tentakeln laddar ett hugg.");
         }
@@ -465,7 +463,7 @@ internal sealed class Tentacle : MonoBehaviour
         if (!locked && NearestPlayerDistance(tip) > NearPlayerDistance)
         {
             // This is 6 m/s at aggression 0 and 9 m/s at aggression 1, before the spawn factor.
-            MoveTip(Steer(targetPosition), 6f * (1f + 0.5f * aggression) * SpeedScale * Time.deltaTime);
+            MoveTip(Steer(targetPosition), TravelSpeed * (1f + 0.5f * aggression) * SpeedScale * Time.deltaTime);
             lastDistance = distance;
             return;
         }
@@ -548,7 +546,7 @@ internal sealed class Tentacle : MonoBehaviour
         // Clamped so the tip stops at the target instead of overshooting it.
         step = Mathf.Min(step, offset.magnitude);
         // Heavy covers the windup as well as the strike: the first 2 s after strikeStart.
-        bool heavy = lunging || Time.time - strikeStart < 2f;
+        bool heavy = lunging || Time.time - strikeStart < StrikeWindup + StrikeDuration;
         // Smashing runs before the wall cast, so props in the way are shoved before the tip is
         // stopped.
         SmashAlong(tip, direction, step, heavy);
@@ -702,7 +700,7 @@ internal sealed class Tentacle : MonoBehaviour
         float progress = Mathf.Clamp01((Time.time - hissStart) / Mathf.Max(0.1f, retreatUntil - hissStart));
         // Pulled back along its trail, fast at first and slower toward the end.
         float slow = 0.2f + 0.8f * (1f - progress) * (1f - progress);
-        float retreat = 7f * slow * (1f - 0.5f * aggression) * Time.deltaTime;
+        float retreat = RetreatSpeed * slow * (1f - 0.5f * aggression) * Time.deltaTime;
         // Keeping at least one trail point means the retreat never goes past the spawn point.
         // Trail points are consumed as they are passed, so a new advance rebuilds the trail from
         // where the tip stopped.
@@ -731,7 +729,7 @@ internal sealed class Tentacle : MonoBehaviour
 
         LitHiss();
         litTimer += Time.deltaTime;
-        if (litTimer >= 2f)
+        if (litTimer >= LightReleaseSeconds)
         {
             Plugin.Log.LogInfo("Tentakeln släppte: ficklampa.");
             SendRelease(evaded: true);
@@ -963,14 +961,13 @@ internal sealed class Tentacle : MonoBehaviour
 
     private static Vector3 WhipDirection(Vector3 from)
     {
-        LayerMask mask = LayerMask.GetMask("Default");
         float nearest = float.MaxValue;
         Vector3 toWall = Vector3.zero;
         float start = UnityEngine.Random.Range(0f, 360f);
         for (int i = 0; i < 8; i++)
         {
             Vector3 direction = Quaternion.Euler(0f, start + i * 45f, 0f) * Vector3.forward;
-            if (Physics.Raycast(from, direction, out RaycastHit hit, 4f, mask, QueryTriggerInteraction.Ignore) && hit.distance < nearest)
+            if (Physics.Raycast(from, direction, out RaycastHit hit, 4f, TentaclePath.WallMask, QueryTriggerInteraction.Ignore) && hit.distance < nearest)
             {
                 nearest = hit.distance;
                 toWall = direction;

@@ -36,7 +36,7 @@ internal static class TentacleSounds
         if (synthHiss == null)
         {
             var data = SoundSynth.Hiss();
-            synthHiss = AudioClip.Create("FogMod Hiss", data.Length, 1, 44100, false);
+            synthHiss = AudioClip.Create("FogMod Hiss", data.Length, 1, SoundSynth.Rate, false);
             synthHiss.SetData(data, 0);
         }
         return synthHiss;

@@ -494,10 +494,6 @@ namespace UnityEngine
     public struct LayerMask
     {
         private static readonly string[] Layers = { "Default", "PhysGrabObject", "PhysGrabObjectHinge" };
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new() { value = value };
         public static int NameToLayer(string layerName) => Array.IndexOf(Layers, layerName);
 
         public static int GetMask(params string[] layerNames)
