@@ -369,7 +369,7 @@ internal sealed class Tentacle : MonoBehaviour
 
         // After the light leaves, it keeps retreating for 1 − 0.6 × aggression seconds (0.7 s at
         // 0.5), or until the hiss retreat window ends.
-        if (!strike && (Time.time - lastLit < 1f - CoilSeconds * aggression || Time.time < retreatUntil))
+        if (!strike && (Time.time - lastLit < 1f - 0.6f * aggression || Time.time < retreatUntil))
         {
             Retreat();
         }
@@ -472,9 +472,9 @@ internal sealed class Tentacle : MonoBehaviour
         {
             // The floor guards against a zero frame time.
             float approachSpeed = (distance - lastDistance) / Mathf.Max(Time.deltaTime, 0.0001f);
-            runningTimer = victim!.isSprinting || approachSpeed > RetractSeconds ? runningTimer + Time.deltaTime : 0f;
+            runningTimer = victim!.isSprinting || approachSpeed > 1.5f ? runningTimer + Time.deltaTime : 0f;
 
-            if (runningTimer > 0.25f * (1f - CoilSeconds * aggression))
+            if (runningTimer > 0.25f * (1f - 0.6f * aggression))
             {
                 lunging = true;
                 Plugin.Log.LogInfo("Tentakeln gör ett utfall.");
@@ -486,7 +486,7 @@ internal sealed class Tentacle : MonoBehaviour
         float growth = 1f + 0.5f * Mathf.Clamp01((Time.time - stateTime) / 30f);
         float speed = lunging
             ? Plugin.LungeSpeed.Value * (1f + 0.3f * aggression)
-            : Plugin.StalkSpeed.Value * (1f + RetractSeconds * aggression) * growth;
+            : Plugin.StalkSpeed.Value * (1f + 1.5f * aggression) * growth;
         MoveTip(Steer(targetPosition), speed * SpeedScale * Time.deltaTime);
     }
 
@@ -678,7 +678,7 @@ internal sealed class Tentacle : MonoBehaviour
         }
 
         // Each prop is hit at most once every 0.6 s.
-        smashed[physGrabObject] = Time.time + CoilSeconds;
+        smashed[physGrabObject] = Time.time + 0.6f;
         physGrabObject.rb.AddForce(dir * (heavy ? 7f : 4f) + Vector3.up * 2f, ForceMode.VelocityChange);
         physGrabObject.rb.AddTorque(UnityEngine.Random.onUnitSphere * 5f, ForceMode.VelocityChange);
         if (physGrabObject.impactDetector != null)
@@ -744,7 +744,7 @@ internal sealed class Tentacle : MonoBehaviour
         {
             hissStart = Time.time;
             // Flinch length: 0.8 s at aggression 0, 0.32 s at aggression 1.
-            retreatUntil = Time.time + 0.8f * (1f - CoilSeconds * aggression);
+            retreatUntil = Time.time + 0.8f * (1f - 0.6f * aggression);
         }
 
         litThisFrame = true;
@@ -811,7 +811,7 @@ internal sealed class Tentacle : MonoBehaviour
         // It never hisses again within 1 s or before the clip has finished plus 0.3 s.
         nextHiss = Time.time + Mathf.Max(HissCooldown, length + 0.3f);
         hissStart = Time.time;
-        retreatUntil = Time.time + length * (1f - CoilSeconds * aggression);
+        retreatUntil = Time.time + length * (1f - 0.6f * aggression);
         Vector3 point = shape[0];
         // Three floats, so receivers take the one-shot branch.
         Send(EventHiss, Flatten(point));
@@ -1311,10 +1311,10 @@ internal sealed class Tentacle : MonoBehaviour
         {
             float t = i / (float)(points - 1);
             Vector3 pos = TentaclePath.Sample(shape, t * length);
-            float far = Mathf.Clamp01((t * length - RetractSeconds) / 4f);
+            float far = Mathf.Clamp01((t * length - 1.5f) / 4f);
 
             float phase = now * waveFrequency + t * 7f;
-            pos += new Vector3(Mathf.Sin(phase), Mathf.Sin(phase * 1.3f + 1f) * CoilSeconds, Mathf.Cos(phase * 0.8f)) * (0.03f + 0.35f * far);
+            pos += new Vector3(Mathf.Sin(phase), Mathf.Sin(phase * 1.3f + 1f) * 0.6f, Mathf.Cos(phase * 0.8f)) * (0.03f + 0.35f * far);
 
             if (anger > 0f)
             {
