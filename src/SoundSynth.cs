@@ -21,8 +21,8 @@ namespace FogMod
             float[] data = new float[n];
             // Fixed seed: every call returns the same samples.
             System.Random rng = new System.Random(1337);
-            float lp = 0f, n1 = 0f, n2 = 0f;
-            float env = 0f;
+            float lp = 0f, hp = 0f, lastNoise = 0f;
+            float buzzPhase = 0f;
 
             for (int i = 0; i < n; i++)
             {
@@ -31,16 +31,16 @@ namespace FogMod
 
                 // One-pole high-pass from the difference between current and previous noise, then
                 // a low-pass with factor 0.35.
-                n1 = 0.6f * (n1 + noise - n2);   // high-pass: keep only high ticks
-                n2 = noise;
-                lp += 0.35f * (n1 - lp);         // low-pass: soft "sh"
+                hp = 0.6f * (hp + noise - lastNoise);   // high-pass: keep only high ticks
+                lastNoise = noise;
+                lp += 0.35f * (hp - lp);         // low-pass: soft "sh"
 
                 // Hiss bursts: slow tremolo.
                 float amp = lp * (0.75f + 0.25f * Sin(t * 2f * Pi * 9f));
 
                 // Buzz around 60 Hz, wobbling three times a second.
-                env += (60f + 15f * Sin(t * 2f * Pi * 3f)) / Rate;
-                float hum = (2f * (env - (float)Math.Floor(env)) - 1f)
+                buzzPhase += (60f + 15f * Sin(t * 2f * Pi * 3f)) / Rate;
+                float hum = (2f * (buzzPhase - (float)Math.Floor(buzzPhase)) - 1f)
                             * (0.5f + 0.5f * Math.Abs(noise)) * 0.45f;
 
                 // 60 ms attack; the fade-out starts 0.7 s before the end at 1.6 s.

@@ -60,18 +60,18 @@ namespace FogMod
             // master fades the whole voice in or out over fade seconds; fade must be non-zero.
             master = Mathf.MoveTowards(master, Active ? 1f : 0f, Time.deltaTime / fade);
 
-            AudioSource current_ = sources[current];
+            AudioSource currentSource = sources[current];
             if (Active)
             {
                 // Remaining time in real seconds accounts for pitch; the 0.01 floor avoids
                 // dividing by zero.
-                float remaining = current_.isPlaying && current_.clip != null
-                    ? (current_.clip.length - current_.time) / Mathf.Max(current_.pitch, 0.01f)
+                float remaining = currentSource.isPlaying && currentSource.clip != null
+                    ? (currentSource.clip.length - currentSource.time) / Mathf.Max(currentSource.pitch, 0.01f)
                     : 0f;
                 // With no gap, the next clip starts while the current one has fade seconds left,
                 // giving an overlap; with a gap it waits for the clip to end and then for
                 // nextStart.
-                if ((!current_.isPlaying || (gapMax <= 0f && remaining <= fade)) && Time.time >= nextStart)
+                if ((!currentSource.isPlaying || (gapMax <= 0f && remaining <= fade)) && Time.time >= nextStart)
                 {
                     StartNext();
                 }

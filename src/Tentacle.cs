@@ -918,12 +918,12 @@ internal sealed class Tentacle : MonoBehaviour
         }
 
         // Someone holding on slows the drag.
-        float speedScale = grabbers > 0 ? 0.5f : 1f;
-        float speed = Plugin.DragSpeed.Value * speedScale * (1f + Mathf.Clamp01(visualAggression)) * SpeedScale;
+        float heldScale = grabbers > 0 ? 0.5f : 1f;
+        float speed = Plugin.DragSpeed.Value * heldScale * (1f + Mathf.Clamp01(visualAggression)) * SpeedScale;
         Vector3 follow = SemiFunc.PhysFollowPosition(position, path[pathIndex], tumble.physGrabObject.rbVelocity, speed);
         // Being held halves the target speed and the applied force, so the effect is stronger than
         // half.
-        tumble.rb.AddForce(follow * (10f * Time.fixedDeltaTime * speedScale), ForceMode.Impulse);
+        tumble.rb.AddForce(follow * (10f * Time.fixedDeltaTime * heldScale), ForceMode.Impulse);
 
         // Props on the way are hurled aside and broken too. Server side only.
         SmashAround(position, 1.1f, (path[pathIndex] - position).normalized);
@@ -1214,12 +1214,12 @@ internal sealed class Tentacle : MonoBehaviour
                 }
                 else
                 {
-                    float start = TentaclePath.Length(retractShape);
+                    float length = TentaclePath.Length(retractShape);
                     for (int i = 0; i <= 16; i++)
                     {
                         // Sampling from progress × length to length removes the body from its tip
                         // end: 17 points over a shrinking stretch.
-                        shape.Add(TentaclePath.Sample(retractShape, Mathf.Lerp(start * progress, start, i / 16f)));
+                        shape.Add(TentaclePath.Sample(retractShape, Mathf.Lerp(length * progress, length, i / 16f)));
                     }
                 }
 
@@ -1319,11 +1319,11 @@ internal sealed class Tentacle : MonoBehaviour
             if (anger > 0f)
             {
                 // Mad body: amplified waving plus random quick twitches.
-                float phase2 = now * (18f + 22f * anger);
+                float jitterPhase = now * (18f + 22f * anger);
                 Vector3 jitter = new(
-                    Mathf.PerlinNoise(phase2, i * 0.37f) - 0.5f,
-                    Mathf.PerlinNoise(i * 0.53f, phase2) - 0.5f,
-                    Mathf.PerlinNoise(phase2 + 31.7f, i * 0.71f) - 0.5f);
+                    Mathf.PerlinNoise(jitterPhase, i * 0.37f) - 0.5f,
+                    Mathf.PerlinNoise(i * 0.53f, jitterPhase) - 0.5f,
+                    Mathf.PerlinNoise(jitterPhase + 31.7f, i * 0.71f) - 0.5f);
                 pos += jitter * (0.35f * anger * (0.25f + far));
 
                 // A bell-shaped falloff about 0.12 of the body length wide, centred on the twitch

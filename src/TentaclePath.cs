@@ -66,11 +66,11 @@ internal static class TentaclePath
 
         // Aims for half the greatest hop depth but never fewer than 3 hops; with maxDepth 10 the
         // target is 5 hops out, with maxDepth 4 it is 3.
-        var mapDepth = Mathf.Max(3, maxDepth / 2);
+        var targetDepth = Mathf.Max(3, maxDepth / 2);
         var candidates = new List<LevelPoint>();
         foreach (var entry in depth)
         {
-            if (entry.Value == mapDepth && !entry.Key.inStartRoom)
+            if (entry.Value == targetDepth && !entry.Key.inStartRoom)
             {
                 candidates.Add(entry.Key);
             }
