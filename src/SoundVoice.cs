@@ -87,12 +87,7 @@ namespace FogMod
                 source.pitch = Pitch;
                 // Each source ramps in at its start and out at its end over fade seconds,
                 // independent of master.
-                float ramp = Mathf.Min(new float[]
-                {
-                    1f,
-                    source.time / fade,
-                    (source.clip.length - source.time) / fade
-                });
+                float ramp = Mathf.Min(1f, source.time / fade, (source.clip.length - source.time) / fade);
                 source.volume = Mathf.Clamp01(ramp) * master * Volume;
                 // Sources stop only after master has fully faded to zero.
                 if (master <= 0f)
